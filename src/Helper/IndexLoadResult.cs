@@ -3,21 +3,6 @@ using System;
 namespace GarnoNor.Helper
 {
     /// <summary>
-    /// Outcome of loading the index metadata.
-    /// </summary>
-    public enum IndexLoadStatus
-    {
-        /// <summary>
-        /// No index metadata was found.
-        /// </summary>
-        Missing,
-        Loaded,
-        TailRepaired,
-        Migrated,
-        Damaged
-    }
-
-    /// <summary>
     /// Status gives the main outcome. The flags can record repair, migration or a needed rescan
     /// independently of it.
     /// </summary>

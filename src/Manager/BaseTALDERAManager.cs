@@ -8,7 +8,7 @@ namespace GarnoNor.Manager
     public partial class BaseTALDERAManager
     {
         /// <summary>
-        /// Never read or written by the code shown here.
+        /// Set by the first GetDataBase, once the CustomGuidSerializer is registered.
         /// </summary>
         private static bool _isBsonGuidSerializerRegister;
 

@@ -253,7 +253,7 @@ namespace GarnoNor.Manager
                     // falls inside the same half-open date range.
                     var storeManifestFilter = Builders<StoreManifestDBObj>.Filter.And(
                         Builders<StoreManifestDBObj>.Filter.Or(
-                            Builders<StoreManifestDBObj>.Filter.Regex(x => x.StoreManifest.OriginalRecipientInfo.Subject, new BsonRegularExpression(searchInput)),
+                            Builders<StoreManifestDBObj>.Filter.Regex(x => x.StoreManifest.OriginalRecipientInfo.Subject, new BsonRegularExpression(searchInput, "i")),
                             Builders<StoreManifestDBObj>.Filter.Eq(x => x.StoreManifest.OriginalRecipientInfo.ContactInfo, searchInput),
                             Builders<StoreManifestDBObj>.Filter.ElemMatch(x => x.StoreManifest.Recipients, x => x.Email.ToLower().Equals(searchInput)),
                             Builders<StoreManifestDBObj>.Filter.ElemMatch(x => x.StoreManifest.FilesMetaData, x => x.FileHash.ToLower().Equals(searchInput)),

@@ -61,6 +61,7 @@ namespace GarnoNor.Manager
                 WebHook = webHook,
                 CreationDate = DateTime.Now,
                 ExecutionDate = null,
+                WebHookID = Guid.NewGuid()
             };
 
             do
