@@ -6,14 +6,11 @@ using Xunit;
 
 namespace GarnoNor.Tests
 {
-    public class AtomicFileHelperTests : IDisposable
+    public class AtomicFileHelperTests : TempFolder
     {
-        private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garnonor-" + Guid.NewGuid().ToString("N"))).FullName;
-        private string FilePath => Path.Combine(_folder, "data.bin");
+        private string FilePath => Path.Combine(Folder, "data.bin");
         private string Writing => FilePath + AtomicFileHelper.TempSuffix;
         private string Replaced => FilePath + AtomicFileHelper.ReplacedSuffix;
-
-        public void Dispose() => Directory.Delete(_folder, true);
 
         [Fact]
         public void A_write_replaces_the_file_without_leftovers_and_a_wipe_deletes_it()

@@ -9,12 +9,9 @@ namespace GarnoNor.Tests
 {
     // Mono makes its DPAPI key on first use without a lock: the classes that protect run one at a time.
     [Collection("DPAPI")]
-    public class InstanceConfigFileTests : IDisposable
+    public class InstanceConfigFileTests : TempFolder
     {
-        private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garnonor-" + Guid.NewGuid().ToString("N"))).FullName;
-        private string FilePath => Path.Combine(_folder, "instances.json");
-
-        public void Dispose() => Directory.Delete(_folder, true);
+        private string FilePath => Path.Combine(Folder, "instances.json");
 
         private static Exception RejectBad(string json) => json.Contains("bad") ? new InvalidDataException("rejected") : null;
 

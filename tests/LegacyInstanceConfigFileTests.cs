@@ -18,16 +18,13 @@ namespace GarnoNor.Tests
 {
     // Mono makes its DPAPI key on first use without a lock: the classes that protect run one at a time.
     [Collection("DPAPI")]
-    public class LegacyInstanceConfigFileTests : IDisposable
+    public class LegacyInstanceConfigFileTests : TempFolder
     {
         private static readonly Assembly _ServiceAssembly = typeof(LegacyInstanceConfigFileTests).Assembly;
         private readonly Keys _keys = new Keys { Key = CryptoHelper.GenerateSecureRandomByteArray(32), IV = CryptoHelper.GenerateSecureRandomByteArray(16) };
-        private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garnonor-" + Guid.NewGuid().ToString("N"))).FullName;
         private readonly List<string> _log = new List<string>();
-        private string FilePath => Path.Combine(_folder, "instances.json");
-        private string KeyPath => Path.Combine(_folder, LegacyInstanceConfigFile.KeyFileName);
-
-        public void Dispose() => Directory.Delete(_folder, true);
+        private string FilePath => Path.Combine(Folder, "instances.json");
+        private string KeyPath => Path.Combine(Folder, LegacyInstanceConfigFile.KeyFileName);
 
         /// <summary>
         /// Saves the keys as the previous versions did: encrypted with the machine RSA key container of the service.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using GarnoNor.Config;
 using GarnoNor.Manager;
 using GarnoNor.Models.Data;
@@ -10,32 +11,29 @@ using Xunit;
 
 namespace GarnoNor.Tests
 {
-    public class TALDERAFileManagerTests : IDisposable
+    public class TALDERAFileManagerTests : TempFolder
     {
         private readonly BaseTALDERAConfig _instance = TestInstance.Create("Files");
         private readonly TALDERAFileManager _manager;
-        private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garnonor-" + Guid.NewGuid().ToString("N"))).FullName;
         private readonly string _source, _hash;
 
         public TALDERAFileManagerTests()
         {
             _manager = new TALDERAFileManager(_instance);
-            _source = Path.Combine(_folder, "message.eml");
+            _source = Path.Combine(Folder, "message.eml");
             File.WriteAllText(_source, "Subject: test\r\n\r\nbody " + Guid.NewGuid());
             _hash = CryptoHelper.GetSHA512OfFile(_source);
         }
 
-        public void Dispose() => Directory.Delete(_folder, true);
-
-        private string Download()
+        private async Task<string> Download()
         {
-            string output = Path.Combine(_folder, "out.eml");
-            Assert.Null(_manager.DownloadFile(_hash, output, _instance.DBKey).Result);
+            string output = Path.Combine(Folder, "out.eml");
+            Assert.Null(await _manager.DownloadFile(_hash, output, _instance.DBKey));
             return File.ReadAllText(output);
         }
 
         [Fact]
-        public void A_file_is_uploaded_encrypted_downloaded_decrypted_and_deleted()
+        public async Task A_file_is_uploaded_encrypted_downloaded_decrypted_and_deleted()
         {
             Assert.Null(_manager.UploadFileToDB(_source, _hash));
             Assert.Null(_manager.UploadFileToDB(_source, _hash));
@@ -45,7 +43,7 @@ namespace GarnoNor.Tests
             Assert.True(stored.metadata.IsEncrypted);
             Assert.Equal("message.eml", stored.metadata.RealFileName);
             Assert.Equal(1, _manager.GetDataBase().GetCollection<fs_files>("fs.files").CountDocuments(FilterDefinition<fs_files>.Empty));
-            Assert.Equal(File.ReadAllText(_source), Download());
+            Assert.Equal(File.ReadAllText(_source), await Download());
 
             Assert.Null(_manager.DeleteIncompleteFile(stored.Id));
             Assert.Null(_manager.GetFs_Files(_hash, out error));
@@ -53,24 +51,24 @@ namespace GarnoNor.Tests
         }
 
         [Fact]
-        public void An_upload_whose_tracking_entry_is_incomplete_is_stored_again()
+        public async Task An_upload_whose_tracking_entry_is_incomplete_is_stored_again()
         {
             Assert.Null(_manager.AddMigratingFile(new MigratingFileDBObj { FileHash = _hash, FileName = "message.eml" }));
-            Assert.Null(_manager.StoreFile(_source, CryptoHelper.GenerateSecureRandomByteArray(32)).Result);
+            Assert.Null(await _manager.StoreFile(_source, CryptoHelper.GenerateSecureRandomByteArray(32)));
 
             Assert.Null(_manager.UploadFileToDB(_source, _hash));
 
             Assert.True(_manager.GetMigratingFile(_hash, out _).MigrationComplete);
-            Assert.Equal(File.ReadAllText(_source), Download());
+            Assert.Equal(File.ReadAllText(_source), await Download());
         }
 
         [Fact]
-        public void Refused_arguments_return_an_error()
+        public async Task Refused_arguments_return_an_error()
         {
             Assert.IsType<ArgumentException>(_manager.DeleteIncompleteFile(ObjectId.Empty));
-            Assert.IsType<ArgumentException>(_manager.StoreFile(_source, new byte[0]).Result);
-            Assert.Equal("File does not exist.", _manager.StoreFile(_source + ".missing", _instance.DBKey).Result.Message);
-            Assert.IsType<ArgumentException>(_manager.DownloadFile(_hash, "", _instance.DBKey).Result);
+            Assert.IsType<ArgumentException>(await _manager.StoreFile(_source, new byte[0]));
+            Assert.Equal("File does not exist.", (await _manager.StoreFile(_source + ".missing", _instance.DBKey)).Message);
+            Assert.IsType<ArgumentException>(await _manager.DownloadFile(_hash, "", _instance.DBKey));
             Assert.IsType<ArgumentNullException>(_manager.AddMigratingFile(null));
             Assert.Null(_manager.GetFs_Files(null, out Exception error));
             Assert.IsType<ArgumentNullException>(error);

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using GarnoNor.Config;
 
 namespace GarnoNor.Tests
@@ -15,7 +16,7 @@ namespace GarnoNor.Tests
             {
                 MongoDBConnectionString = Environment.GetEnvironmentVariable("MONGO_URL") ?? "mongodb://localhost:27017/?serverSelectionTimeoutMS=5000",
                 ConfigName = testName + "_" + Guid.NewGuid().ToString("N").Substring(0, 12),
-                DBEncryptionKey = Convert.ToBase64String(new byte[32] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23, 24, 25, 26, 27, 28, 29, 30, 31, 32 }),
+                DBEncryptionKey = Convert.ToBase64String(Enumerable.Range(1, 32).Select(i => (byte)i).ToArray()),
                 AzureADDBHashSalt = "salt"
             };
         }

@@ -7,13 +7,10 @@ using Xunit;
 
 namespace GarnoNor.Tests
 {
-    public class TrackingIndexFileTests : IDisposable
+    public class TrackingIndexFileTests : TempFolder
     {
-        private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garnonor-" + Guid.NewGuid().ToString("N"))).FullName;
-        private string IndexPath => Path.Combine(_folder, "index.journal");
-        private string LegacyPath => Path.Combine(_folder, "index.json");
-
-        public void Dispose() => Directory.Delete(_folder, true);
+        private string IndexPath => Path.Combine(Folder, "index.journal");
+        private string LegacyPath => Path.Combine(Folder, "index.json");
 
         private TrackingIndexFile Open(out ConcurrentDictionary<Guid, string> entries)
         {
