@@ -20,7 +20,7 @@ namespace GarnoNor.Tests
 
         private StoreManifest Manifest() => new StoreManifest
         {
-            OriginalRecipientInfo = new RecipientInfo { CreateOn = _Created, Subject = "Quarterly Report", ContactInfo = "sender@example.com" },
+            OriginalRecipientInfo = new RecipientInfo { CreateOn = _Created, Subject = "Quarterly Report", ContactInfo = "Desk@Example.com" },
             Recipients = new List<Recipient> { new Recipient { Email = "Ann@Example.com", TrackingID = Guid.NewGuid().ToString(), DelRef = _delRef.ToString() } },
             FilesMetaData = new List<FileMetaData> { new FileMetaData { FileHash = "ABC123", RealFileName = "Report.PDF" } },
             TrackingRecipientList = new List<TrackingRecipient> { new TrackingRecipient { TrackingID = _trackingId } }
@@ -45,12 +45,12 @@ namespace GarnoNor.Tests
         }
 
         [Fact]
-        public void Manifests_are_searched_by_subject_ignoring_case_recipient_email_and_file()
+        public void Manifests_are_searched_by_subject_and_contact_ignoring_case_recipient_email_and_file()
         {
             Assert.Null(_manager.SaveStoreManifest(Manifest(), new byte[] { 1 }, new byte[] { 1 }, "hash"));
             DateTime end = _Created.AddDays(1);
 
-            foreach (string search in new[] { "Quarterly", "ann@example.com", "abc123", "report.pdf" })
+            foreach (string search in new[] { "Quarterly", "Desk@Example.com", "ann@example.com", "abc123", "report.pdf" })
             {
                 Assert.Single(_manager.GetManifestsByMultipleFields(search, _Created, end, out Exception error));
                 Assert.Null(error);

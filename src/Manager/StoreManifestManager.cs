@@ -239,7 +239,7 @@ namespace GarnoNor.Manager
             }
 
             // The input is lowercased once here so it can be compared against the lowercased
-            // email, hash and file name values below.
+            // contact, email, hash and file name values below.
             searchInput = searchInput.ToLower();
             List<StoreManifestDBObj> retVal = new List<StoreManifestDBObj>();
             int nbAttempts = 0;
@@ -254,7 +254,7 @@ namespace GarnoNor.Manager
                     var storeManifestFilter = Builders<StoreManifestDBObj>.Filter.And(
                         Builders<StoreManifestDBObj>.Filter.Or(
                             Builders<StoreManifestDBObj>.Filter.Regex(x => x.StoreManifest.OriginalRecipientInfo.Subject, new BsonRegularExpression(searchInput, "i")),
-                            Builders<StoreManifestDBObj>.Filter.Eq(x => x.StoreManifest.OriginalRecipientInfo.ContactInfo, searchInput),
+                            Builders<StoreManifestDBObj>.Filter.Where(x => x.StoreManifest.OriginalRecipientInfo.ContactInfo.ToLower().Equals(searchInput)),
                             Builders<StoreManifestDBObj>.Filter.ElemMatch(x => x.StoreManifest.Recipients, x => x.Email.ToLower().Equals(searchInput)),
                             Builders<StoreManifestDBObj>.Filter.ElemMatch(x => x.StoreManifest.FilesMetaData, x => x.FileHash.ToLower().Equals(searchInput)),
                             Builders<StoreManifestDBObj>.Filter.ElemMatch(x => x.StoreManifest.FilesMetaData, x => x.RealFileName.ToLower().Equals(searchInput))),
