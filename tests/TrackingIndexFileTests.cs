@@ -103,6 +103,20 @@ namespace GarnoNor.Tests
         }
 
         [Fact]
+        public void A_journal_held_by_another_process_is_kept_and_loaded_once_free()
+        {
+            Guid id = Guid.NewGuid();
+            Loaded(id, "a.pec");
+            TrackingIndexFile index = Open(out var entries);
+
+            using (new FileStream(IndexPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Equal(IndexLoadStatus.Unavailable, index.Load().Status);
+
+            Assert.Equal(IndexLoadStatus.Loaded, index.Load().Status);
+            Assert.Equal("a.pec", entries[id]);
+        }
+
+        [Fact]
         public void The_legacy_json_index_is_migrated_then_deleted()
         {
             Guid id = Guid.NewGuid();

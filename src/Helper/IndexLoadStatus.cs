@@ -11,6 +11,11 @@ namespace GarnoNor.Helper
         /// <summary>
         /// Distinct from Loaded: the index was already loaded before this attempt.
         /// </summary>
-        AlreadyLoaded
+        AlreadyLoaded,
+        /// <summary>
+        /// The file could not be opened right now: it is kept, the index stays unloaded and Load
+        /// can be called again.
+        /// </summary>
+        Unavailable
     }
 }

@@ -236,6 +236,17 @@ namespace GarnoNor.Helper
 					journal = null;
 					legacyEntries = null;
 					failure = ex.GetType().Name + ": " + ex.Message;
+
+					// As for the previous format index, a journal that could not be opened or read
+					// right now is kept; the index stays unloaded so Load can be called again
+					if (ex is IOException || ex is UnauthorizedAccessException)
+					{
+						result.Status = IndexLoadStatus.Unavailable;
+						result.Detail = failure;
+						result.Error = ex;
+
+						return result;
+					}
 				}
 
 				result.Detail = failure;

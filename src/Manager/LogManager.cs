@@ -142,10 +142,12 @@ namespace GarnoNor.Manager
                             var index = new CreateIndexModel<LogDBObj>(key, option);
 
                             db.GetCollection<LogDBObj>(_LogTableName).Indexes.CreateOne(index);
-                            occuredEx = null;
                         }
 
                     }
+
+                    // Also cleared when a retry finds the index that an earlier attempt created.
+                    occuredEx = null;
                 }
                 catch (Exception ex)
                 {

@@ -17,11 +17,12 @@ namespace GarnoNor.Manager
         }
 
         /// <summary>
-        /// Starts a new migration record with a fresh id. Returns null when all attempts fail.
+        /// Starts a new migration record with a fresh id. Returns null when all attempts fail, with
+        /// the last failure in occuredEx.
         /// </summary>
-        private MigrationStatusDBObj AddMigrationStatus()
+        private MigrationStatusDBObj AddMigrationStatus(out Exception occuredEx)
         {
-            Exception occuredEx = null;
+            occuredEx = null;
             int attempts = 0;
             
             do
@@ -39,6 +40,7 @@ namespace GarnoNor.Manager
                     };
 
                     db.GetCollection<MigrationStatusDBObj>(_MigrationStatusTableName).InsertOne(dbObj);
+                    occuredEx = null;
                     return dbObj;
                 }
                 catch (Exception ex)
@@ -74,14 +76,16 @@ namespace GarnoNor.Manager
                     // document.
                     status = db.GetCollection<MigrationStatusDBObj>(_MigrationStatusTableName).Find(x => x.Id != null).SortByDescending(x => x.StartMigration).FirstOrDefault();
 
+                    Exception addEx = null;
+
                     // When there are no records or the latest one is finished, a new migration is
                     // started, so callers get one that is still in progress.
                     if (status == null || status.MigrationComplete)
                     {
-                        status = AddMigrationStatus();
+                        status = AddMigrationStatus(out addEx);
                     }
 
-                    occuredEx = null;
+                    occuredEx = addEx;
                 }
                 catch (Exception ex)
                 {

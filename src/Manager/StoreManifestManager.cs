@@ -341,16 +341,21 @@ namespace GarnoNor.Manager
         /// <returns>The store manifest that matches the tracking id or del ref; otherwise null.</returns>
         public StoreManifestDBObj GetStoreManifestByTrackingIdOrDelRef(Guid trackingId, Guid delRef, out Exception ex)
         {
-            // Tracking ID is tried first. The delivery reference is used only when that lookup
-            // returns null, whether it found nothing, failed after retries, or got an empty Guid.
+            // Tracking ID is tried first. The delivery reference, when one is given, is used only
+            // when that lookup returns null, whether it found nothing, failed after retries, or got
+            // an empty Guid.
             ex = null;
             StoreManifestDBObj retVal = GetStoreManifestByTrackingID(trackingId, out ex);
 
-            if (retVal == null)
+            if (retVal == null && delRef != Guid.Empty)
             {
-                // This replaces ex, so an error from the tracking-ID lookup is lost when the
-                // fallback runs.
+                Exception trackingEx = ex;
                 retVal = GetStoreManifestByDelRef(delRef, out ex);
+
+                // A database error of the tracking-ID lookup is kept when the fallback finds
+                // nothing either.
+                if (retVal == null && ex == null && !(trackingEx is ArgumentException))
+                    ex = trackingEx;
             }
             return retVal;
         }

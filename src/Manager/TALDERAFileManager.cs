@@ -24,7 +24,8 @@ namespace GarnoNor.Manager
     {
         /// <summary>
         /// Static flag so the fs_files class map is registered only once per process; the driver
-        /// rejects registering the same type twice.
+        /// rejects registering the same type twice, so the registration is only tried, as two
+        /// managers built at once may both reach it.
         /// </summary>
         private static bool _classMapIsFix = false;
         const string _FSFilesTableName = "fs.files";
@@ -37,7 +38,7 @@ namespace GarnoNor.Manager
         {
             if (!_classMapIsFix)
             {
-                BsonClassMap.RegisterClassMap<fs_files>(cm =>
+                BsonClassMap.TryRegisterClassMap<fs_files>(cm =>
                 {
                     cm.AutoMap();
                 });
@@ -59,7 +60,7 @@ namespace GarnoNor.Manager
         {
             if (string.IsNullOrEmpty(fileHash))
             {
-                occuredEx = new ArgumentNullException("File hash must not be null or empty.");
+                occuredEx = new ArgumentNullException(nameof(fileHash), "File hash must not be null or empty.");
                 return null;
             }
 
@@ -106,9 +107,11 @@ namespace GarnoNor.Manager
         {
             try
             {
-                // Any lookup failure here is left in ex and ignored; a null result is treated as a
-                // new file.
+                // A lookup failure is returned, so a file already partly moved is never taken for a
+                // new one.
                 var migratingFile = GetMigratingFile(fileHash, out Exception ex);
+                if (ex != null)
+                    throw ex;
 
                 // Three states: no tracking entry, so start a new move; entry not complete, so
                 // redo it; entry complete, so nothing to do.
@@ -339,12 +342,14 @@ namespace GarnoNor.Manager
                 try
                 {
 
-                    // Fetched for its metadata IV; if no file has this hash, file is null and the
-                    // decrypt step throws, which is then retried like any other failure.
+                    // Fetched for its metadata IV; no file with this hash is returned at once,
+                    // before the output file is created.
                     var file = GetFs_Files(fileHash, out occuredEx);
 
                     if (occuredEx != null)
                         throw occuredEx;
+                    if (file == null)
+                        return new GridFSFileNotFoundException(fileHash, -1);
 
                     var gridFSBucket = new GridFSBucket(GetDataBase(_defaultReadPref));
                    
@@ -354,7 +359,8 @@ namespace GarnoNor.Manager
                     using (var unencryptedFileStream = new FileStream(Path.GetFullPath(outputPath), FileMode.Create, FileAccess.Write))
                     using (var encryptedStream = new MemoryStream())
                     {
-                        gridFSBucket.DownloadToStreamByName(fileHash, encryptedStream);
+                        // The bytes of the same upload whose IV is used below.
+                        gridFSBucket.DownloadToStream(file.Id, encryptedStream);
                         // Rewinds so decryption reads from the start of the downloaded bytes.
                         encryptedStream.Position = 0;
                         CryptoHelper.DecryptStream(encryptedStream, unencryptedFileStream, key, file.metadata.IV);
@@ -430,7 +436,7 @@ namespace GarnoNor.Manager
         public Exception SetMigrationCompleteOfMigratingFile(string fileHash, bool migrationStatus)
         {
             if (string.IsNullOrEmpty(fileHash))
-                return new ArgumentNullException("file hash must not be null or empty.");
+                return new ArgumentNullException(nameof(fileHash), "file hash must not be null or empty.");
 
 
             int attempts = 0;
