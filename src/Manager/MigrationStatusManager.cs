@@ -76,16 +76,14 @@ namespace GarnoNor.Manager
                     // document.
                     status = db.GetCollection<MigrationStatusDBObj>(_MigrationStatusTableName).Find(x => x.Id != null).SortByDescending(x => x.StartMigration).FirstOrDefault();
 
-                    Exception addEx = null;
+                    occuredEx = null;
 
                     // When there are no records or the latest one is finished, a new migration is
                     // started, so callers get one that is still in progress.
                     if (status == null || status.MigrationComplete)
                     {
-                        status = AddMigrationStatus(out addEx);
+                        status = AddMigrationStatus(out occuredEx);
                     }
-
-                    occuredEx = addEx;
                 }
                 catch (Exception ex)
                 {
