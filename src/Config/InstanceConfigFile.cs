@@ -178,7 +178,7 @@ namespace GarnoNor.Config
 
                             // The rewrite succeeded, but a leftover copy of the previous file is
                             // still reported so it can be noticed.
-                            if( File.Exists( _filePath + ".replaced" ) )
+                            if( File.Exists( _filePath + AtomicFileHelper.ReplacedSuffix ) )
                             {
                                 result.RecoveryError = new IOException( "The copy of the replaced instances file could not be erased, it will be erased at the next start." );
                             }
@@ -477,11 +477,11 @@ namespace GarnoNor.Config
                     // Dates are kept as strings, so values are written back exactly as read.
                     jsonTextReader.DateParseHandling = DateParseHandling.None;
 
-                    JToken extra = JToken.ReadFrom( jsonTextReader,
+                    JToken token = JToken.ReadFrom( jsonTextReader,
                                                     new JsonLoadSettings { CommentHandling = CommentHandling.Ignore,
                                                                            LineInfoHandling = LineInfoHandling.Ignore } );
 
-                    JArray parsed = extra as JArray;
+                    JArray parsed = token as JArray;
                     if( parsed == null )
                     {
                         return new InvalidDataException( "The instances file must contain a JSON array of instances." );
