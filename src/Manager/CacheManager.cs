@@ -95,7 +95,7 @@ namespace GarnoNor.Manager
             }
 
             List<SEMessenging> output = new List<SEMessenging>();
-            int attemps = 0;
+            int attempts = 0;
             exOccured = null;
 
             do
@@ -155,10 +155,10 @@ namespace GarnoNor.Manager
                         Task.Delay(500).Wait();
                     }
 
-                    attemps++;
+                    attempts++;
                 }
 
-            } while (exOccured != null && attemps < _NbMaxAttempts);
+            } while (exOccured != null && attempts < _NbMaxAttempts);
             
             return output;
         }
@@ -180,10 +180,10 @@ namespace GarnoNor.Manager
 
                 collection.UpdateOne(x => x.Id == id, setDateBuilder);
             }
-            catch(Exception db)
+            catch(Exception dbEx)
             {
                 var logs = new LogManager(_instance);
-                logs.AddLogToDB($"Exception : An error has occur when try to load cache for the record {id} : {db.Message}");
+                logs.AddLogToDB($"Exception : An error has occur when try to load cache for the record {id} : {dbEx.Message}");
             }
         }
 
@@ -203,17 +203,17 @@ namespace GarnoNor.Manager
 
                     var filterBuilder = Builders<CacheDBObj>.Filter.Eq(x => x.ExecutedDate, null);
 
-                    var updateSetteBuilder = Builders<CacheDBObj>.Update.Set(x => x.ExecutedDate, DateTime.Now).Set(x => x.LastUpdateTime, DateTime.Now);
+                    var updateBuilder = Builders<CacheDBObj>.Update.Set(x => x.ExecutedDate, DateTime.Now).Set(x => x.LastUpdateTime, DateTime.Now);
 
                     var collection = database.GetCollection<CacheDBObj>(_CacheTableName);
 
-                    collection.UpdateMany(filterBuilder, updateSetteBuilder);
+                    collection.UpdateMany(filterBuilder, updateBuilder);
 
                     lastExc = null;
                 }
-                catch(Exception xc)
+                catch(Exception ex)
                 {
-                    lastExc = xc;
+                    lastExc = ex;
                 }
                 finally
                 {
