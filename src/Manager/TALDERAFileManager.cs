@@ -27,7 +27,7 @@ namespace GarnoNor.Manager
         /// rejects registering the same type twice, so the registration is only tried, as two
         /// managers built at once may both reach it.
         /// </summary>
-        private static bool _classMapIsFix = false;
+        private static bool _classMapIsRegistered = false;
         const string _FSFilesTableName = "fs.files";
         const string _FSChunksTableName = "fs.chunks";
         const string _migratingFileTableName = "MigratingFiles";
@@ -36,13 +36,13 @@ namespace GarnoNor.Manager
 
         public TALDERAFileManager(ISESARMongoDB instance) :base(instance)
         {
-            if (!_classMapIsFix)
+            if (!_classMapIsRegistered)
             {
                 BsonClassMap.TryRegisterClassMap<fs_files>(cm =>
                 {
                     cm.AutoMap();
                 });
-                _classMapIsFix = true;
+                _classMapIsRegistered = true;
             }
             // The bucket is built once per manager over the default database and reused for
             // uploads.
