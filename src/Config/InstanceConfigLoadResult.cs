@@ -1,5 +1,3 @@
-#define TRACE
-
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,5 +1,3 @@
-#define TRACE
-
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
