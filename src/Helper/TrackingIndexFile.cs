@@ -237,7 +237,7 @@ namespace GarnoNor.Helper
 
 					// As for the previous format index, a journal that could not be opened or read
 					// right now is kept; the index stays unloaded so Load can be called again
-					if (ex is IOException || ex is UnauthorizedAccessException)
+					if (IsTemporaryFailure(ex))
 					{
 						result.Status = IndexLoadStatus.Unavailable;
 						result.Detail = failure;
@@ -874,7 +874,7 @@ namespace GarnoNor.Helper
 			{
 				// Only IO and access errors count as temporary; any other error counts as
 				// corruption and deletes the files.
-				unavailable = ex is IOException || ex is UnauthorizedAccessException;
+				unavailable = IsTemporaryFailure(ex);
 				detail = "The index of the previous format cannot be read (" + ex.GetType().Name + ": " + ex.Message + ").";
 
 				return false;
@@ -1046,6 +1046,11 @@ namespace GarnoNor.Helper
 			{
 			}
 		}
+
+		/// <summary>
+		/// IO and access errors count as temporary: the file is kept and can be read later
+		/// </summary>
+		private static bool IsTemporaryFailure(Exception ex) => ex is IOException || ex is UnauthorizedAccessException;
 
 		/// <summary>
 		/// A path is valid when it is not empty and holds no control character
